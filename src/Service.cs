@@ -19,6 +19,7 @@ using InovarServices.GLOBAL_.Mensagens;
 using PedidosJustificacaoFaltas.DTOs;
 using i9.Services.AtividadesExtra.Services;
 using ServiceStack.OrmLite;
+using ServiceStack;
 using ServiceStack.Text;
 using System;
 using System.Collections.Generic;

@@ -6,5 +6,5 @@ namespace PedidosJustificacaoFaltas.DTOs
     /// The numeric values are the stored state codes passed to GetPedidos, so changing them alters
     /// which requests load.
     /// </summary>
-    public enum EstadoPedido { Processado = 1, Pendente = 2 }
+    public enum EstadoPedido { Processado = 1, Pendente = 2, Rejeitado = 3 }
 }
