@@ -291,9 +291,8 @@ namespace PedidosJustificacaoFaltas
             using (IDbConnection db = IdentDataConnection.DBFactory.OpenDbConnection())
             {
                 var pedidos = db.Select<PedidoJustificaoFaltas>(x => x.IdAluno == idAluno && x.IdTurma == idTurma);
-                // When the pupil has no requests in this class, the result is a new empty list
-                // rather than the input list.
-                if (!pedidos.Any()) return new List<Falta>();
+                // When the pupil has no requests in this class, every absence is returned with no request.
+                if (!pedidos.Any()) { faltas.ForEach(f => f.estado = Falta.status.semPedido); return faltas; }
 
                 var lFaltasPedidos = db.Select<PedidoJustificaoFaltas_Falta>(x => Sql.In(x.IdPedido, pedidos.Select(f => f.Id)));
                 pedidos.ForEach(x => { x.Faltas = lFaltasPedidos.FindAll(f => f.IdPedido == x.Id); });

@@ -120,7 +120,7 @@ namespace PedidosJustificacaoFaltas.Tests
         }
 
         [Fact]
-        public void GetStatusFaltas_takes_the_newest_request_and_is_empty_without_requests()
+        public void GetStatusFaltas_takes_the_newest_request_and_keeps_absences_without_requests()
         {
             var antigo = Service.SavePedido(Pedido(5, 2, Falta(14)), "ee");
             var novo = Service.SavePedido(Pedido(5, 2, Falta(14)), "ee");
@@ -134,7 +134,7 @@ namespace PedidosJustificacaoFaltas.Tests
             Service.AlterarEstadoPedido(antigo.Id, EstadoPedido.Rejeitado);
             Service.AlterarEstadoPedido(novo.Id, EstadoPedido.Pendente);
             Assert.Equal(Service.Falta.status.pendente, Service.GetStatusFaltas(1, 5, new List<Service.Falta> { Marcada(14) })[0].estado);
-            Assert.Empty(Service.GetStatusFaltas(1, 6, new List<Service.Falta> { Marcada(14) }));
+            Assert.Equal(Service.Falta.status.semPedido, Assert.Single(Service.GetStatusFaltas(1, 6, new List<Service.Falta> { Marcada(14) })).estado);
         }
 
         [Fact]
