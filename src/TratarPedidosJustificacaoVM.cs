@@ -203,13 +203,13 @@ namespace PedidosJustificacaoFaltas
                                     "",
                                     "");
 
-            // If every absence is refused, the outcome is "não aceite". If some are refused, it is
-            // "parcialmente aceite". If none are refused, it is "aceite". For example, 1 refused
-            // out of 3 gives "parcialmente aceite".
+            // If every absence is refused or left undecided (key 0), the outcome is "não aceite". If
+            // some are, it is "parcialmente aceite". If none are, it is "aceite". For example, 1
+            // refused out of 3 gives "parcialmente aceite".
             string equal = "aceite";
-            if (faltas.Any(x => x.IdMotivoPosProcessamento == NAOACEITAR_KEY))
+            if (faltas.Any(x => x.IdMotivoPosProcessamento <= 0 || x.IdMotivoPosProcessamento == NAOACEITAR_KEY))
             {
-                var tot = faltas.Count(x => x.IdMotivoPosProcessamento == NAOACEITAR_KEY);
+                var tot = faltas.Count(x => x.IdMotivoPosProcessamento <= 0 || x.IdMotivoPosProcessamento == NAOACEITAR_KEY);
                 equal = faltas.Count() == tot ? "não aceite" : "parcialmente aceite";
             }
 
@@ -219,9 +219,9 @@ namespace PedidosJustificacaoFaltas
                     this.pedidoAtual.MotivoEE,
                     this.pedidoAtual.NomeAluno, equal);
 
-            if (faltas.Any(x => x.IdMotivoPosProcessamento != NAOACEITAR_KEY))
+            if (faltas.Any(x => x.IdMotivoPosProcessamento > 0 && x.IdMotivoPosProcessamento != NAOACEITAR_KEY))
             {
-                var faltasAceites = faltas.FindAll(x => x.IdMotivoPosProcessamento != NAOACEITAR_KEY);
+                var faltasAceites = faltas.FindAll(x => x.IdMotivoPosProcessamento > 0 && x.IdMotivoPosProcessamento != NAOACEITAR_KEY);
                 msg.Mensagem += Environment.NewLine + Environment.NewLine + "Foram justificadas as faltas:";
 
                 faltasAceites.ForEach(x =>
@@ -230,9 +230,9 @@ namespace PedidosJustificacaoFaltas
                 });
             }
 
-            if (faltas.Any(x => x.IdMotivoPosProcessamento == NAOACEITAR_KEY))
+            if (faltas.Any(x => x.IdMotivoPosProcessamento <= 0 || x.IdMotivoPosProcessamento == NAOACEITAR_KEY))
             {
-                var faltasNãoAceites = faltas.FindAll(x => x.IdMotivoPosProcessamento == NAOACEITAR_KEY);
+                var faltasNãoAceites = faltas.FindAll(x => x.IdMotivoPosProcessamento <= 0 || x.IdMotivoPosProcessamento == NAOACEITAR_KEY);
                 msg.Mensagem += Environment.NewLine + Environment.NewLine + "Não foram justificadas as faltas:";
 
                 faltasNãoAceites.ForEach(x =>

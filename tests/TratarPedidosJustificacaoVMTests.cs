@@ -93,6 +93,7 @@ namespace PedidosJustificacaoFaltas.Tests
         [Theory]
         [InlineData(Aceitar, "aceite", true)]
         [InlineData(NaoAceitar, "não aceite", false)]
+        [InlineData(0, "não aceite", false)]
         public void UpdatePedido_tells_the_guardian_the_outcome(int motivo, string resultado, bool justificada)
         {
             Decide(2, "", motivo, motivo);
