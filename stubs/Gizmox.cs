@@ -1,6 +1,6 @@
 /*
  * Plain stand-in for Gizmox.WebGUI's ComboBox: the web UI framework itself is not rebuilt; this
- * holds the four properties that SurroundingClass.TrySetAutoDropDownWidth reads and sets.
+ * holds the four properties that ComboBoxExtensions.TrySetAutoDropDownWidth reads and sets.
  */
 namespace Gizmox.WebGUI.Forms
 {

@@ -3,7 +3,7 @@ using Gizmox.WebGUI.Forms;
 
 namespace PedidosJustificacaoFaltas
 {
-    public static class SurroundingClass
+    public static class ComboBoxExtensions
     {
         /// <summary>
         /// Sizes the drop-down from the longest display text, at 6 pixels per character. For
