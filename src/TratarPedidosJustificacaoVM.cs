@@ -206,18 +206,18 @@ namespace PedidosJustificacaoFaltas
             // If every absence is refused or left undecided (key 0), the outcome is "não aceite". If
             // some are, it is "parcialmente aceite". If none are, it is "aceite". For example, 1
             // refused out of 3 gives "parcialmente aceite".
-            string equal = "aceite";
+            string resultado = "aceite";
             if (faltas.Any(x => x.IdMotivoPosProcessamento <= 0 || x.IdMotivoPosProcessamento == NAOACEITAR_KEY))
             {
                 var tot = faltas.Count(x => x.IdMotivoPosProcessamento <= 0 || x.IdMotivoPosProcessamento == NAOACEITAR_KEY);
-                equal = faltas.Count() == tot ? "não aceite" : "parcialmente aceite";
+                resultado = faltas.Count() == tot ? "não aceite" : "parcialmente aceite";
             }
 
             msg.Mensagem =
                 "O pedido de justificação de faltas, submetido a {0}, com o motivo '{1}' e relativo ao aluno {2}, foi analisado e {3} pelo diretor de turma.".FormatWith(
                     this.pedidoAtual.Data.To_ddmmyyyy_ZeroPadded(),
                     this.pedidoAtual.MotivoEE,
-                    this.pedidoAtual.NomeAluno, equal);
+                    this.pedidoAtual.NomeAluno, resultado);
 
             if (faltas.Any(x => x.IdMotivoPosProcessamento > 0 && x.IdMotivoPosProcessamento != NAOACEITAR_KEY))
             {
