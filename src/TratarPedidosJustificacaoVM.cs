@@ -97,7 +97,7 @@ namespace PedidosJustificacaoFaltas
 
             dt.AcceptChanges();
 
-            if (lMotivos.Any() == true)
+            if (lMotivos.Any())
             {
                 // The header rows also use key 0, so a selection with key 0 means no decision was
                 // taken.
