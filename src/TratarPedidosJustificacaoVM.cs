@@ -43,7 +43,7 @@ namespace PedidosJustificacaoFaltas
             // accept or refuse.
             lMotivos = l.FindAll(x => x.Activo == true);
 
-            //1 - Pedidos do professor, estado = 2
+            //Pedidos do professor, estado = 2
             pedidos = Service.GetPedidos(idTurma, (int)app, (int)DTOs.EstadoPedido.Pendente);
         }
 
